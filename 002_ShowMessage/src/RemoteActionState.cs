@@ -34,12 +34,12 @@ namespace ShowMessage
         /// <summary>
         /// シリアル化対象のデータ。
         /// </summary>
-        [DataMember()]
         public List<Tuple<DataAttributes, string, object>> Data { get { if (this.ActionState == null) { return this.dataField; } return GetData(this.ActionState); } set { if (this.ActionState == null) { this.dataField = value; } else { SetData(this.ActionState, value); } } }
 
         /// <summary>
         /// Data の獲得と設定をBase64文字列にして行います。
         /// </summary>
+        [DataMember()]
         public string Base64DataString { get { return ToBase64String(this.Data); } set { this.Data = FromBase64String(value); } }
 
 
@@ -308,15 +308,15 @@ namespace ShowMessage
 
                     if (Record.Item3 is ErrorRecord)
                     {
-                        actionState.Append(new ErrorData((ErrorRecord)Record.Item3, false));
+                        actionState.Append(new ErrorData((ErrorRecord)Record.Item3, IsTerminating));
                     }
                     else if (Record.Item3 is Exception)
                     {
-                        actionState.Append(new ErrorData((Exception)Record.Item3, false));
+                        actionState.Append(new ErrorData((Exception)Record.Item3, IsTerminating));
                     }
                     else if (Record.Item3 != null)
                     {
-                        actionState.Append(new ErrorData(new Exception(Record.Item3.ToString()), false));
+                        actionState.Append(new ErrorData(new Exception(Record.Item3.ToString()), IsTerminating));
                     }
                 }
                 else if (Record.Item1.HasFlag(DataAttributes.Text))

@@ -68,7 +68,6 @@ namespace ShowMessage
             }
         }
 
-        [DataMember]
         public List<Tuple<string, object>> Parameters
         {
             get
@@ -100,6 +99,7 @@ namespace ShowMessage
             }
         }
 
+        [DataMember]
         public string Base64ParametersString
         {
             get

@@ -117,9 +117,8 @@ namespace ShowMessage
                 TipText = tipText;
                 TipIcon = tipIcon;
 
-                // Ignore is set only when the balloon closes for good, so it maps to Timeout; a
-                // click sets OK, and a timer close leaves the result at the form's default, which
-                // also maps to Ok.
+                // Ignore is set when the balloon closes for good or the timer ends the wait, so it
+                // maps to Timeout; a click sets OK.
                 return (ShowDialog() != DialogResult.Ignore) ? DialogBoxResult.Ok : DialogBoxResult.Timeout;
             }
 
@@ -127,6 +126,7 @@ namespace ShowMessage
             {
                 Timer.Stop();
                 Notify.Visible = false;
+                DialogResult = DialogResult.Ignore;
                 Close();
             }
 

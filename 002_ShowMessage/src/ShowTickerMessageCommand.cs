@@ -425,9 +425,7 @@ namespace ShowMessage
 
             void IMessageControl.SetText(string text)
             {
-                // The interface's single-argument SetText passes its text as the caption and shows
-                // no body text.
-                SetText(null, text);
+                SetText(text);
             }
         }
 
