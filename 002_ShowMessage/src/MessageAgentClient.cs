@@ -7,8 +7,9 @@ using System.Threading;
 namespace ShowMessage
 {
     /// <summary>
-    /// A connection to a message agent, which receives the agent's InvokeCompleted.
+    /// A connection to a message agent, which receives the agent's InvokeCompleted on any thread.
     /// </summary>
+    [CallbackBehavior(UseSynchronizationContext = false)]
     public class MessageAgentClient : IMessageAgentCallback
     {
         /// <summary>

@@ -61,7 +61,8 @@ namespace ShowMessage
         /// </summary>
         public void SetText(string text)
         {
-            InvokeControlCommand("SetText", new Tuple<string, object>[] { new Tuple<string, object>("text", text) });
+            // Bound through the control's type, so that its optional parameters are sent too.
+            SetText(text, null);
         }
 
         /// <summary>
