@@ -183,7 +183,18 @@ namespace ShowMessage
             client.InvokeCompleted += (RemoteCommand completed, RemoteActionState result) => end(result);
             state.Control = new RemoteDynamicMessageControl(client, GetControlType(), remoteCommand, cancelSource);
 
-            RemoteActionState answer = client.Invoke(remoteCommand) as RemoteActionState;
+            RemoteActionState answer;
+            try
+            {
+                answer = client.Invoke(remoteCommand) as RemoteActionState;
+            }
+            catch
+            {
+                // A command that the agent refuses, such as one with a parameter type that may
+                // not cross, ends the agent too.
+                client.Close();
+                throw;
+            }
             if (answer != null && answer.Data != null && answer.Data.Count > 0)
             {
                 end(answer);
