@@ -212,25 +212,16 @@ namespace System.Management.Automation
         }
     }
 
-    public enum ErrorCategory { NotSpecified, InvalidArgument, InvalidOperation, OperationStopped }
+    public enum ErrorCategory { NotSpecified }
 
     [Serializable]
     public class ErrorRecord
     {
         public Exception Exception { get; private set; }
 
-        public string FullyQualifiedErrorId { get; private set; }
-
-        public ErrorCategory Category { get; private set; }
-
-        public object TargetObject { get; private set; }
-
         public ErrorRecord(Exception exception, string errorId, ErrorCategory errorCategory, object targetObject)
         {
             Exception = exception;
-            FullyQualifiedErrorId = errorId;
-            Category = errorCategory;
-            TargetObject = targetObject;
         }
 
         public override string ToString()

@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace System.Management.Automation
 {
-    public sealed class PowerShell : IDisposable
+    public sealed class PowerShell
     {
         private readonly List<Command> commands = new List<Command>();
         private readonly Dictionary<string, Type> importedCmdlets = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
@@ -235,8 +235,6 @@ namespace System.Management.Automation
             }
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
-
-        public void Dispose() { }
     }
 
     public class PSDataStreams
