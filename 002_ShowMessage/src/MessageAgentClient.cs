@@ -7,9 +7,8 @@ using System.Threading;
 namespace ShowMessage
 {
     /// <summary>
-    /// A connection to a message agent, which receives the agent's InvokeCompleted on any thread.
+    /// A connection to a message agent, which receives the agent's InvokeCompleted.
     /// </summary>
-    [CallbackBehavior(UseSynchronizationContext = false)]
     public class MessageAgentClient : IMessageAgentCallback
     {
         /// <summary>
