@@ -903,6 +903,7 @@ namespace ShowMessage
             public TickerForm()
             {
                 WindowState = FormWindowState.Normal;
+                StartPosition = FormStartPosition.Manual;
                 FormBorderStyle = FormBorderStyle.None;
                 DoubleBuffered = true;
                 // User painting with double buffering, together with the no-op OnPaintBackground,

@@ -110,6 +110,8 @@ namespace ShowMessage.Tests
         {
             AsyncActionState state = (AsyncActionState)Shell.Run("Show-TickerMessage", "Text", "one", "UseTask", true).Output.Single();
             TickerControl control = Assert.IsType<TickerControl>(state.Control);
+            // No -Dock: the band lies along the bottom edge, where CalculateBounds put it.
+            Assert.Equal(Screen.PrimaryScreen.WorkingArea.Bottom, ((TickerForm)typeof(TickerControl).GetField("TickerForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control)).Bounds.Bottom);
             control.EnqueueText("two");
             Assert.Equal(2, control.TextCount);
             control.SetText("three");
