@@ -168,6 +168,7 @@ namespace ShowMessage
 
             AsyncActionState state = new AsyncActionState();
             CancellationTokenSource cancelSource = new CancellationTokenSource();
+            object gate = new object();
             MessageAgentClient client = MessageAgent.CreateClient(new Uri(string.Format("net.tcp://localhost:{0}/MessageAgent", port)), true, TimeSpan.FromSeconds(30));
             Action<RemoteActionState> end = (RemoteActionState result) =>
             {
@@ -176,7 +177,10 @@ namespace ShowMessage
                 // The agent is ended off the callback's thread, which its channel still uses.
                 ThreadPool.QueueUserWorkItem((object unused) =>
                 {
-                    client.Close();
+                    lock (gate)
+                    {
+                        client.Close();
+                    }
                     state.Terminate();
                 });
             };
@@ -198,6 +202,18 @@ namespace ShowMessage
             if (answer != null && answer.Data != null && answer.Data.Count > 0)
             {
                 end(answer);
+            }
+            // The agent registers the control only once the command has shown its dialog; until
+            // then a control call finds none. The state is written once a call is answered, or
+            // once the command has ended.
+            bool held = GetControlType() == null;
+            while (!held)
+            {
+                Thread.Sleep(100);
+                lock (gate)
+                {
+                    held = cancelSource.IsCancellationRequested || client.InvokeControl(new RemoteCommand(remoteCommand.Guid, "GetHashCode", null)) != null;
+                }
             }
             return state;
         }

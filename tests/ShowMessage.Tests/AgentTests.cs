@@ -89,7 +89,6 @@ namespace ShowMessage.Tests
         {
             AsyncActionState state = (AsyncActionState)Shell.Run("Show-TickerMessage", "Text", "one", "Spawn", true, "Timeout", TimeSpan.FromSeconds(30)).Output.Single();
             dynamic control = state.Control;
-            Assert.NotNull(WhenRunning(() => control.TextCount));
             control.EnqueueText("two");
             Assert.Equal(2, Value(control.TextCount));
             ((IMessageControl)control).SetText("three");
