@@ -98,10 +98,19 @@ namespace ShowMessage
                 Guid guid = command != null ? command.Guid : Guid.Empty;
 
                 Func<Collection<PSObject>> f = t != null ? t.Item2 : null;
-                Collection<PSObject> rv = f != null ? f.EndInvoke(ar) : null;
+                List<object> results = new List<object>();
+                Collection<PSObject> rv = new Collection<PSObject>();
+                try
+                {
+                    rv = f != null ? f.EndInvoke(ar) : null;
+                }
+                catch (Exception ex)
+                {
+                    // The command's failure is sent to the caller in place of its output.
+                    results.Add(ex);
+                }
 
                 AsyncActionState pendingInvocation = null;
-                List<object> results = new List<object>();
                 foreach (PSObject pso in rv)
                 {
                     object val = pso != null ? pso.BaseObject : null;
@@ -125,8 +134,15 @@ namespace ShowMessage
                     pendingInvocation.Wait();
                     AsyncActionState removedInvocation = null;
                     PendingInvocations.TryRemove(guid, out removedInvocation);
-                    results.Add(pendingInvocation.Result);
                 }
+                if (pendingInvocation != null)
+                {
+                    // The ended command's result, warnings and errors.
+                    results.Add(pendingInvocation);
+                }
+
+                // The command has ended: its PowerShell, whose Invoke f is, is released.
+                ((PowerShell)f.Target).Dispose();
 
                 IMessageAgentCallback callback = t != null ? t.Item3 : null;
 
@@ -247,9 +263,8 @@ namespace ShowMessage
             MessageAgent.Log(TraceEventType.Verbose, "InvokeControl [{0}]: {1}.", command.Guid, command.CommandText);
 
             AsyncActionState invocation = null;
-            if (this.PendingInvocations.ContainsKey(command.Guid))
+            if (this.PendingInvocations.TryGetValue(command.Guid, out invocation))
             {
-                invocation = this.PendingInvocations[command.Guid];
                 MessageAgent.Log(TraceEventType.Verbose, "Found in {0}: {1}.", nameof(this.PendingInvocations), invocation.MessageStatus);
             }
 

@@ -50,6 +50,35 @@ namespace ShowMessage
         public enum DataAttributes { None = 0, Result = 1, Pipeline = 2, Complex = 4, Variable = 8, Text = 16, Error = 32 }
 
         /// <summary>
+        /// Agent側から受け取るデータの型を、データとエラーに使われる型だけに限ります。
+        /// </summary>
+        private sealed class DataBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                if (type == null || !IsAllowed(type))
+                {
+                    throw new SerializationException(string.Format("Type '{0}' is not allowed.", typeName));
+                }
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                while (type.IsArray)
+                {
+                    type = type.GetElementType();
+                }
+                return type.IsPrimitive || type.IsEnum ||
+                    type == typeof(string) || type == typeof(decimal) ||
+                    type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid) ||
+                    type == typeof(List<Tuple<DataAttributes, string, object>>) || type == typeof(Tuple<DataAttributes, string, object>) ||
+                    type == typeof(ErrorRecord) || typeof(Exception).IsAssignableFrom(type);
+            }
+        }
+
+        /// <summary>
         /// Base64文字列からシリアルデータを取得します。
         /// </summary>
         protected internal static List<Tuple<DataAttributes, string, object>> FromBase64String(string value)
@@ -62,6 +91,7 @@ namespace ShowMessage
             MemoryStream stream = new MemoryStream(Convert.FromBase64String(value));
 
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new DataBinder();
 
             return (List<Tuple<DataAttributes, string, object>>)formatter.Deserialize(stream);
 
@@ -82,7 +112,7 @@ namespace ShowMessage
             BinaryFormatter formatter = new BinaryFormatter();
             formatter.Serialize(stream, value);
 
-            return Convert.ToBase64String(stream.GetBuffer());
+            return Convert.ToBase64String(stream.ToArray());
         }
 
 

@@ -159,7 +159,7 @@ namespace ShowMessage
             MemoryStream stream = new MemoryStream();
             BinaryFormatter formatter = new BinaryFormatter();
             formatter.Serialize(stream, value);
-            return Convert.ToBase64String(stream.GetBuffer());
+            return Convert.ToBase64String(stream.ToArray());
         }
 
         protected internal static List<Tuple<string, object>> ConvertToParameters(object value)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -10,7 +11,7 @@ namespace ShowMessage
 {
     public class RemoteCommandResolver : DataContractResolver
     {
-        private Dictionary<string, Type> dictionary = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private ConcurrentDictionary<string, Type> dictionary = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         private Assembly assembly = Assembly.GetExecutingAssembly();
 
         public static void AppendDataContractSerializerOperationBehavior(IEnumerable<ServiceEndpoint> endpoints)
@@ -135,7 +136,7 @@ namespace ShowMessage
             {
                 string resolver = this.GetType().FullName;
                 typeName = new XmlDictionaryString(XmlDictionary.Empty, type.Name, 0);
-                typeNamespace = new XmlDictionaryString(XmlDictionary.Empty, type.Namespace, 0);
+                typeNamespace = new XmlDictionaryString(XmlDictionary.Empty, type.Namespace ?? string.Empty, 0);
                 resolved = true;
             }
 
@@ -143,12 +144,12 @@ namespace ShowMessage
             {
                 if (!this.dictionary.ContainsKey(type.FullName))
                 {
-                    this.dictionary.Add(type.FullName, type);
+                    this.dictionary.TryAdd(type.FullName, type);
                 }
                 string key = string.Format("{0}.{1}", typeNamespace.Value, typeName.Value);
                 if (!this.dictionary.ContainsKey(key))
                 {
-                    this.dictionary.Add(key, type);
+                    this.dictionary.TryAdd(key, type);
                 }
             }
             return resolved;

@@ -416,11 +416,14 @@ namespace ShowMessage
             bool showMessageAgentFile = false;
             MessageAgentClient MessageAgentClient = MessageAgent.CreateClient(Client.AgentProxy.Endpoint.ListenUri, showMessageAgentFile, Client.AgentProxy.Endpoint.Binding.OpenTimeout);
 
-            object Result = MessageAgentClient.InvokeControl(Command);
-
-            MessageAgentClient.Close();
-
-            return Result;
+            try
+            {
+                return MessageAgentClient.InvokeControl(Command);
+            }
+            finally
+            {
+                MessageAgentClient.Close();
+            }
         }
 
         /// <summary>

@@ -290,6 +290,9 @@ namespace ShowMessage
             actionState.Result = form.ShowDialog(time, Caption, Text, tIcon);
 
             form.Dispose();
+            // An icon loaded from a file is the command's own; the notify icon does not dispose it.
+            if (ic != icon)
+                ic.Dispose();
         }
 
         protected override void ProcessRecord()

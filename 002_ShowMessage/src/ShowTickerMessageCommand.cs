@@ -298,6 +298,11 @@ namespace ShowMessage
             // The form is disposed here right after the modal loop ends. A TickerControl kept
             // beyond this point refers to a disposed form.
             form.Dispose();
+            if (!string.IsNullOrEmpty(TickerIcon))
+            {
+                // An icon loaded from a file is the command's own; the form does not dispose it.
+                theTickerIcon.Dispose();
+            }
         }
 
         protected override Type GetControlType()
@@ -357,12 +362,12 @@ namespace ShowMessage
 
             public void SetText(string text, string caption = null, object icon = null)
             {
-                TickerForm.SetText(text, caption, ToIcon(icon));
+                TickerForm.Invoke(new Action(() => TickerForm.SetText(text, caption, ToIcon(icon))));
             }
 
             public void EnqueueText(string text, string caption = null, object icon = null)
             {
-                TickerForm.EnqueueText(text, caption, ToIcon(icon));
+                TickerForm.Invoke(new Action(() => TickerForm.EnqueueText(text, caption, ToIcon(icon))));
             }
 
             public int TextCount
@@ -372,13 +377,12 @@ namespace ShowMessage
 
             public void DequeueText(bool immediately = false)
             {
-                TickerForm.DequeueText(immediately);
+                TickerForm.Invoke(new Action(() => TickerForm.DequeueText(immediately)));
             }
 
             public void Close()
             {
-                // Close marshals itself to the form's thread. The text methods call the form
-                // directly.
+                // Close, like the text methods, runs on the form's thread, which paints the queue.
                 if (TickerForm.InvokeRequired)
                 {
                     TickerForm.Invoke(new Action(() => Close()));
@@ -1001,6 +1005,11 @@ namespace ShowMessage
                 // TickerControl are processed through that loop.
                 DialogResult result = base.ShowDialog();
                 TickerTimer.Stop();
+                if (DurationTimer != null)
+                {
+                    // Released here too, for a ticker closed before its timeout.
+                    DurationTimer.Dispose();
+                }
 
                 // DialogResult.Ignore is set only by the duration timer, so it maps to Timeout.
                 // Any other close, including the close button's Cancel, reports Ok.
@@ -1268,22 +1277,24 @@ namespace ShowMessage
                         Brush theSeparatorBackBrush = new SolidBrush(SeparatorBackColor);
                         RectangleF theSeparatorBackBounds = new RectangleF(item.SeparatorBounds.X - TickerPadding.Left, 0, item.SeparatorBounds.Width + TickerPadding.Horizontal, item.Bounds.Height);
                         graphics.FillRectangle(theSeparatorBackBrush, theSeparatorBackBounds);
+                        theSeparatorBackBrush.Dispose();
                     }
                     graphics.DrawString(item.Separator, SeparatorFont, theSeparatorBrush, item.SeparatorBounds.Location);
+                    theSeparatorBrush.Dispose();
                 }
 
                 if (item.Icon != null)
                 {
                     Rectangle theIconBounds = Rectangle.Round(item.IconBounds);
 
-                    // Tiles the TickerIcon.
+                    // Tiles the item's icon.
                     if (TickerIconLayout == ImageLayout.Tile)
                     {
                         // Tiles are repeated down to the item's height, starting at the centred Y
-                        // from CalculateBounds. This always uses the form's TickerIcon.
-                        while (theIconBounds.Y < item.Bounds.Height)
+                        // from CalculateBounds. Without a form TickerIcon the tile box is empty.
+                        while (theIconBounds.Height > 0 && theIconBounds.Y < item.Bounds.Height)
                         {
-                            graphics.DrawIcon(TickerIcon, theIconBounds);
+                            graphics.DrawIcon(item.Icon, theIconBounds);
 
                             theIconBounds.Y += theIconBounds.Height;
                         }
@@ -1303,8 +1314,10 @@ namespace ShowMessage
                         Brush theCaptionBackBrush = new SolidBrush(CaptionBackColor);
                         RectangleF theCaptionBackBounds = new RectangleF(item.CaptionBounds.X - TickerPadding.Left, 0, item.CaptionBounds.Width + TickerPadding.Horizontal, item.Bounds.Height);
                         graphics.FillRectangle(theCaptionBackBrush, theCaptionBackBounds);
+                        theCaptionBackBrush.Dispose();
                     }
                     graphics.DrawString(item.Caption, CaptionFont, theCaptionBrush, item.CaptionBounds.Location);
+                    theCaptionBrush.Dispose();
                 }
 
                 if (!string.IsNullOrEmpty(item.Text))
@@ -1312,6 +1325,7 @@ namespace ShowMessage
                     Brush theTextBrush = new SolidBrush(TextColor);
                     item.TextBounds.Y = TickerPadding.Top + (((item.Bounds.Height - item.TextBounds.Height) - TickerPadding.Vertical) / 2);
                     graphics.DrawString(item.Text, TextFont, theTextBrush, item.TextBounds.Location);
+                    theTextBrush.Dispose();
                 }
 
                 // The translation is undone so that the next item is placed relative to the same

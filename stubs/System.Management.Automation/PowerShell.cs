@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace System.Management.Automation
 {
-    public sealed class PowerShell
+    public sealed class PowerShell : IDisposable
     {
         private readonly List<Command> commands = new List<Command>();
         private readonly Dictionary<string, Type> importedCmdlets = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
@@ -59,6 +59,13 @@ namespace System.Management.Automation
         public PowerShell AddStatement()
         {
             return this;
+        }
+
+        /// <summary>
+        /// The stand-in runs in the caller's process and opens no runspace, so there is nothing to close.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         public Collection<PSObject> Invoke()

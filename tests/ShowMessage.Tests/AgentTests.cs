@@ -179,6 +179,9 @@ namespace ShowMessage.Tests
             Assert.Equal("boom", error.ErrorRecord.Exception.Message);
             Assert.Equal("careful", received.GetComplexData().OfType<TextData>().Single().Record.Message);
             Assert.Equal("out", received.GetComplexData().OfType<OutputData>().Single(output => output.ToPipeline).Data);
+
+            string foreign = RemoteActionState.ToBase64String(new List<Tuple<RemoteActionState.DataAttributes, string, object>> { Tuple.Create(RemoteActionState.DataAttributes.Pipeline, "Uri", (object)new Uri("http://localhost/")) });
+            Assert.Throws<SerializationException>(() => new RemoteActionState { Base64DataString = foreign });
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static ShowMessage.ShowTickerMessageCommand;
@@ -90,6 +91,19 @@ namespace ShowMessage.Tests
                 Assert.Equal(1, form.GetTextCount());
                 form.SetText("three");
                 Assert.Equal(1, form.GetTextCount());
+
+                // Tiled, with no icon of the form's own: an item's icon has an empty tile box.
+                form.TickerIconLayout = ImageLayout.Tile;
+                form.SetText("four", null, SystemIcons.Warning);
+                MethodInfo onPaint = typeof(TickerForm).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance);
+                using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
+                using (Graphics graphics = Graphics.FromImage(bitmap))
+                {
+                    for (int paint = 0; paint < 3; paint++, Thread.Sleep(50))
+                    {
+                        onPaint.Invoke(form, new object[] { new PaintEventArgs(graphics, form.ClientRectangle) });
+                    }
+                }
             }
         }
 
@@ -144,6 +158,11 @@ namespace ShowMessage.Tests
         {
             AsyncActionState state = (AsyncActionState)Shell.Run("Show-TickerMessage", "Text", "Hi", "UseTask", true, "TickerIcon", "missing.ico").Output.Single();
             Assert.True(state.IsTerminated);
+            Assert.IsType<FileNotFoundException>(state.GetComplexData().OfType<ErrorData>().Single().ErrorRecord.Exception);
+
+            // The agent sends the error back.
+            state = (AsyncActionState)Shell.Run("Show-TickerMessage", "Text", "Hi", "Spawn", true, "TickerIcon", Path.Combine(Environment.CurrentDirectory, "missing.ico")).Output.Single();
+            state.Wait();
             Assert.IsType<FileNotFoundException>(state.GetComplexData().OfType<ErrorData>().Single().ErrorRecord.Exception);
         }
     }
