@@ -1007,7 +1007,7 @@ namespace ShowMessage
                 TickerTimer.Stop();
                 if (DurationTimer != null)
                 {
-                    // Released here too, for a ticker closed before its timeout.
+                    // Released here, as the ticker may have closed before its timeout.
                     DurationTimer.Dispose();
                 }
 
