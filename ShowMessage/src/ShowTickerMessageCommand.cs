@@ -806,7 +806,7 @@ namespace ShowMessage
             {
                 get
                 {
-                    // The bold variant is cached and rebuilt after TextFont changes (line 751).
+                    // The bold variant is cached and rebuilt after TextFont changes.
                     // Each step adds the next style the text font already has: bold, then
                     // underline, then italic. A font that has all three falls back to Regular, so
                     // the caption still stands out.
@@ -1197,8 +1197,8 @@ namespace ShowMessage
                         left += item.IconBounds.Width + TickerPadding.Horizontal;
                         item.Bounds.Width += (item.IconBounds.Width + TickerPadding.Horizontal);
                         // With Stretch, the icon height already includes the vertical padding, so
-                        // it is subtracted here. Otherwise line 1155 would add the padding a
-                        // second time.
+                        // it is subtracted here. Otherwise the padding added to the item's height
+                        // below would count twice.
                         item.Bounds.Height = Math.Max(item.Bounds.Height, TickerIconLayout == ImageLayout.Stretch ? item.IconBounds.Height - TickerPadding.Vertical : item.IconBounds.Height);
                     }
 
@@ -1484,8 +1484,8 @@ namespace ShowMessage
 
                 if ((virtualBounds.Right > bounds.Right) && (virtualBounds.Left > bounds.Left))
                 {
-                    // This mirrors line 1255 for left-to-right movement. Subtracting the total
-                    // width places the copy so that it ends where the strip began.
+                    // This mirrors the copy in DrawTicker for left-to-right movement. Subtracting
+                    // the total width places the copy so that it ends where the strip began.
                     location = new PointF(bounds.Left + Math.Min(virtualBounds.Right - bounds.Right, virtualBounds.Left - bounds.Left) - virtualBounds.Width, virtualBounds.Top);
 
                     if (virtualBounds.Left - virtualBounds.Width <= bounds.Right)
