@@ -1050,7 +1050,7 @@ namespace ShowMessage
                 // The band thickness is the tallest of the three fonts plus vertical padding, with
                 // MinimumHeight (8) as the floor. The value is rounded up so the form size is a
                 // whole number.
-                float maximumHeight = (float)Math.Ceiling((double)(TickerPadding.Vertical + Math.Max(MinimumHeight, Math.Max(separatorHeight, Math.Max(textHeight, captionHeight)))));
+                float maximumHeight = (float)Math.Ceiling(TickerPadding.Vertical + Math.Max(MinimumHeight, Math.Max(separatorHeight, Math.Max(textHeight, captionHeight))));
 
                 RectangleF tickerIconBounds = RectangleF.Empty;
 
@@ -1064,7 +1064,7 @@ namespace ShowMessage
                             // band of 40 with a 32px icon gives ceil(40/32)=2, so the tiles are
                             // 20px high at Y=0.
                             int count = Math.Max((int)Math.Ceiling(maximumHeight / TickerIcon.Height), 2);
-                            tickerIconBounds.Height = (float)Math.Floor(maximumHeight / Math.Max((int)Math.Ceiling(maximumHeight / TickerIcon.Height), 2));
+                            tickerIconBounds.Height = (float)Math.Floor(maximumHeight / count);
                             tickerIconBounds.Width = (float)Math.Floor(TickerIcon.Width * (tickerIconBounds.Height / TickerIcon.Height));
                             tickerIconBounds.Y = (float)Math.Floor((maximumHeight - (count * tickerIconBounds.Height)) / 2);
                             break;
@@ -1078,7 +1078,7 @@ namespace ShowMessage
                             // pixels: Size/EmHeight scales design units. The icon is centred as if
                             // it were text with that ascent plus descent, so it lines up with the
                             // caption baseline. It may also make the band taller.
-                            float fontHeight = (float)CaptionFont.Size / CaptionFont.FontFamily.GetEmHeight(CaptionFont.Style);
+                            float fontHeight = CaptionFont.Size / CaptionFont.FontFamily.GetEmHeight(CaptionFont.Style);
                             tickerIconBounds.Height = fontHeight * CaptionFont.FontFamily.GetCellAscent(CaptionFont.Style);
                             tickerIconBounds.Width = (float)Math.Floor(TickerIcon.Width * (tickerIconBounds.Height / TickerIcon.Height));
                             maximumHeight = Math.Max(maximumHeight, TickerPadding.Vertical + tickerIconBounds.Height);
