@@ -81,12 +81,12 @@ namespace ShowMessage
                 }
             }
             // verify the agent is valid
-            Exception icon_error = null;
+            Exception error = null;
             // A file that already existed is verified too, so a foreign or damaged file at the
             // path stops installation.
-            if (!MessageAgent.Verify(Path, out icon_error))
+            if (!MessageAgent.Verify(Path, out error))
             {
-                WriteError(String.Format(CultureInfo.CurrentCulture,"Invalid agent file '{0}': {1}", Path, icon_error.Message), "", ErrorCategory.NotSpecified, null, icon_error);
+                WriteError(String.Format(CultureInfo.CurrentCulture,"Invalid agent file '{0}': {1}", Path, error.Message), "", ErrorCategory.NotSpecified, null, error);
                 return;
             }
 

@@ -205,7 +205,7 @@ namespace ShowMessage
 
         protected override void ShowDialog(ActionState actionState)
         {
-            Drawing.Icon ic = null;
+            Drawing.Icon trayIcon = null;
             if (!string.IsNullOrEmpty(NotifyIcon))
             {
                 var iconFile = NotifyIcon;
@@ -221,33 +221,33 @@ namespace ShowMessage
                     throw new FileNotFoundException(string.Format("Icon '{0}' not found.", iconFile));
                 }
 
-                ic = new Drawing.Icon(iconFile);
+                trayIcon = new Drawing.Icon(iconFile);
             }
 
-            Drawing.Icon icon = null;
-            ToolTipIcon tIcon = ToolTipIcon.None;
+            Drawing.Icon systemIcon = null;
+            ToolTipIcon tipIcon = ToolTipIcon.None;
 
             switch (Icon)
             {
                 case MessageBoxIcon.Error:
-                    tIcon = ToolTipIcon.Error;
-                    icon = Drawing.SystemIcons.Error;
+                    tipIcon = ToolTipIcon.Error;
+                    systemIcon = Drawing.SystemIcons.Error;
                     break;
                 case MessageBoxIcon.Question:
                 // Question and User have no balloon icon of their own, so they share the Info
                 // icon.
                 case MessageBoxIcon.Information:
                 case MessageBoxIcon.User:
-                    tIcon = ToolTipIcon.Info;
-                    icon = Drawing.SystemIcons.Information;
+                    tipIcon = ToolTipIcon.Info;
+                    systemIcon = Drawing.SystemIcons.Information;
                     break;
                 case MessageBoxIcon.Warning:
-                    tIcon = ToolTipIcon.Warning;
-                    icon = Drawing.SystemIcons.Warning;
+                    tipIcon = ToolTipIcon.Warning;
+                    systemIcon = Drawing.SystemIcons.Warning;
                     break;
                 default:
-                    tIcon = ToolTipIcon.None;
-                    icon = Drawing.SystemIcons.Information;
+                    tipIcon = ToolTipIcon.None;
+                    systemIcon = Drawing.SystemIcons.Information;
                     break;
             }
 
@@ -265,9 +265,9 @@ namespace ShowMessage
 
             // A custom icon file takes precedence; otherwise the tray uses the system icon
             // matching the chosen message icon.
-            if (ic == null)
+            if (trayIcon == null)
             {
-                ic = icon;
+                trayIcon = systemIcon;
             }
 
             NotifyForm form = new NotifyForm();
@@ -277,22 +277,22 @@ namespace ShowMessage
             form.EnforcePopUpTime = EnforcePopUpTime.IsPresent;
 
             var notify = form.Notify;
-            notify.BalloonTipIcon = tIcon;
+            notify.BalloonTipIcon = tipIcon;
             notify.BalloonTipText = Text;
             notify.BalloonTipTitle = Caption;
-            notify.Icon = ic;
+            notify.Icon = trayIcon;
             notify.Text = ToolTip;
             // The tray icon must be visible before the balloon is shown, or no balloon appears.
             notify.Visible = true;
 
             // Timeout.TotalMilliseconds is cast to int; for example, 5 seconds gives 5000.
             int time = (int)Timeout.TotalMilliseconds;
-            actionState.Result = form.ShowDialog(time, Caption, Text, tIcon);
+            actionState.Result = form.ShowDialog(time, Caption, Text, tipIcon);
 
             form.Dispose();
             // An icon loaded from a file is the command's own; the notify icon does not dispose it.
-            if (ic != icon)
-                ic.Dispose();
+            if (trayIcon != systemIcon)
+                trayIcon.Dispose();
         }
 
         protected override void ProcessRecord()

@@ -238,21 +238,21 @@ namespace ShowMessage
 
             if (!string.IsNullOrEmpty(TickerIcon))
             {
-                string theIcon = TickerIcon;
+                string iconFile = TickerIcon;
 
                 // Relative icon paths are resolved against PowerShell's current location, not the
                 // process working directory.
-                if (!Path.IsPathRooted(theIcon))
+                if (!Path.IsPathRooted(iconFile))
                 {
-                    theIcon = Path.Combine(SessionState.Path.CurrentFileSystemLocation.ProviderPath, theIcon);
+                    iconFile = Path.Combine(SessionState.Path.CurrentFileSystemLocation.ProviderPath, iconFile);
                 }
 
-                if (!File.Exists(theIcon))
+                if (!File.Exists(iconFile))
                 {
-                    throw new FileNotFoundException(string.Format("Icon '{0}' not found.", theIcon));
+                    throw new FileNotFoundException(string.Format("Icon '{0}' not found.", iconFile));
                 }
 
-                theTickerIcon = new Icon(theIcon);
+                theTickerIcon = new Icon(iconFile);
             }
 
             if (theTickerIcon == null)
