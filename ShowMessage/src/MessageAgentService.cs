@@ -49,7 +49,7 @@ namespace ShowMessage
 
                 if (RC.IsScript)
                 {
-                    throw new ArgumentException(string.Format("Not processing script commands."));
+                    throw new ArgumentException("Not processing script commands.");
                 }
 
                 CmdletInfo cmdletInfo = FindShowMessageCommand(RC.CommandText);

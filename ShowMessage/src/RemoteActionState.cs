@@ -333,7 +333,6 @@ namespace ShowMessage
                 {
                     // エラーデータとして復帰
                     bool IsTerminating;
-                    IsTerminating = false;
                     bool.TryParse(Record.Item2, out IsTerminating);
 
                     if (Record.Item3 is ErrorRecord)

@@ -128,13 +128,11 @@ namespace ShowMessage
 
             if (knownTypeResolver != null)
             {
-                string resolver = knownTypeResolver.GetType().FullName;
                 resolved = knownTypeResolver.TryResolveType(type, declaredType, null, out typeName, out typeNamespace);
             }
 
             if (!resolved)
             {
-                string resolver = this.GetType().FullName;
                 typeName = new XmlDictionaryString(XmlDictionary.Empty, type.Name, 0);
                 typeNamespace = new XmlDictionaryString(XmlDictionary.Empty, type.Namespace ?? string.Empty, 0);
                 resolved = true;

@@ -144,8 +144,7 @@ namespace ShowMessage
             {
                 return new MemberInfo[0];
             }
-            Type Type = obj.GetType();
-            return Type.GetMembers(BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            return obj.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
         }
 
         /// <summary>
@@ -413,8 +412,7 @@ namespace ShowMessage
             RemoteCommand Command = new RemoteCommand(this.Command.Guid, name, parameters); // リモート用コマンド
 
             // 実行元クライアントのエンドポイントに対して新しいクライアントを作成して処理する
-            bool showMessageAgentFile = false;
-            MessageAgentClient MessageAgentClient = MessageAgent.CreateClient(Client.AgentProxy.Endpoint.ListenUri, showMessageAgentFile, Client.AgentProxy.Endpoint.Binding.OpenTimeout);
+            MessageAgentClient MessageAgentClient = MessageAgent.CreateClient(Client.AgentProxy.Endpoint.ListenUri, startAgent: false, Client.AgentProxy.Endpoint.Binding.OpenTimeout);
 
             try
             {
