@@ -189,24 +189,24 @@ namespace ShowMessage
             }
             if (matches.Length > 1 && args != null)
             {
-                MemberInfo[] matches_2 = Array.FindAll(matches, (member) => { return member is MethodInfo && (member as MethodInfo).GetParameters().Length == args.Length; });
-                if (matches_2.Length > 0)
+                MemberInfo[] methods = Array.FindAll(matches, (member) => { return member is MethodInfo && (member as MethodInfo).GetParameters().Length == args.Length; });
+                if (methods.Length > 0)
                 {
-                    matches = matches_2;
+                    matches = methods;
                 }
             }
             if (matches.Length > 1 && args != null)
             {
-                MemberInfo[] matches_2 = Array.FindAll(matches, (member) =>
+                MemberInfo[] methods = Array.FindAll(matches, (member) =>
                 {
                     return member is MethodInfo &&
                         Array.TrueForAll((member as MethodInfo).GetParameters(), (parameter) =>
                         { return parameter.Position < args.Length && (args[parameter.Position] == null || args[parameter.Position].GetType().Equals(parameter.ParameterType)); });
                 }
                 );
-                if (matches_2.Length > 0)
+                if (methods.Length > 0)
                 {
-                    matches = matches_2;
+                    matches = methods;
                 }
             }
             if (matches.Length > 1)
