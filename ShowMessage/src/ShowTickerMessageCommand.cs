@@ -259,7 +259,7 @@ namespace ShowMessage
             {
                 theTickerIcon = GetSystemIcon(Icon);
             }
-            else if (Icon != 0)
+            else if (Icon != MessageBoxIcon.None)
             {
                 actionState.Append(new WarningRecord(string.Format("The value '{0}' of the -Icon parameter is ignored.", Icon)));
             }
